@@ -11,6 +11,8 @@ namespace LANDETRO.Directory.UI.Gateway.Communication
         PasswordNotComplexEnough,
         PasswordHistConflict,
         FailedToResetPassword,
-        PasswordTooRecent
+        PasswordTooRecent,
+        PasswordInHistory,
+        CommonlyUsedPasswords
     }
 }
