@@ -364,7 +364,7 @@ namespace LANDETRO.Directory.Security
 			if (saltUser.IsLocked)
 			{
 				Diagnostic.DebugError("Authenticate: User [{0}] is locked out. Unlock account. ", Category, username);
-				throw new FaultException<LANDETRODirectoryException>(new LANDETRODirectoryException(LANDETRODirectoryError.LockedOutAccount), "Account is locked out");
+				throw new FaultException<LANDETRODirectoryException>(new LANDETRODirectoryException(LANDETRODirectoryError.UserAccountLocked), "Account is locked out");
 			}
 
 			string securePassword = Secure.SecurePassword(password, saltUser.Username);
@@ -433,7 +433,7 @@ namespace LANDETRO.Directory.Security
 					if (ldapErrorCode.Equals("773"))
 					{
 						Diagnostic.DebugError("Authenticate: User [{0}]'s password has been flagged to be changed on next logon. Reset password. ", Category, username);
-						throw new FaultException<LANDETRODirectoryException>(new LANDETRODirectoryException(LANDETRODirectoryError.MustChangePasswordAtNextLogon), "Password has been flagged to be changed on next logon");
+						throw new FaultException<LANDETRODirectoryException>(new LANDETRODirectoryException(LANDETRODirectoryError.UserPasswordMustBeChanged), "Password has been flagged to be changed on next logon");
 					}
 				}
 
@@ -449,7 +449,7 @@ namespace LANDETRO.Directory.Security
 					if (saltUser.PasswordMustBeChanged)
 					{
 						Diagnostic.DebugError("Authenticate: User [{0}]'s password found flagged to be changed on next logon on Win2003. Reset password. ", Category, username);
-						throw new FaultException<LANDETRODirectoryException>(new LANDETRODirectoryException(LANDETRODirectoryError.MustChangePasswordAtNextLogon), "Password has been flagged to be changed on next logon");
+						throw new FaultException<LANDETRODirectoryException>(new LANDETRODirectoryException(LANDETRODirectoryError.UserPasswordMustBeChanged), "Password has been flagged to be changed on next logon");
 					}
 
 					if (saltUser.IsExpired)

@@ -168,8 +168,8 @@ namespace LANDETRO.Directory.Security
                 switch (ex.Detail.GetMessageEventLogID())
                 {
                     case (int)LANDETRODirectoryError.UserIsDisabled:
-                    case (int)LANDETRODirectoryError.UserIsExpired:
-                    case (int)LANDETRODirectoryError.PasswordChanged:
+                    case (int)LANDETRODirectoryError.ExpiredPassword:
+                    case (int)LANDETRODirectoryError.UserPasswordMustBeChanged:
                         Debug("Authentication has been forcely allowed for method [{0}]", method);
                         cPrincipal = new GFIDSPrincipal(credentials, null);
                         break;
@@ -249,7 +249,7 @@ namespace LANDETRO.Directory.Security
         {
             string adminName = GetNameFromSID(new SecurityIdentifier("S-1-5-32-544"));
             Debug("IsLocalAdministrator: adminName => [{0}]", adminName);
-            string[] splitGrp = adminName.Split(System.IO.Path.DirectorySeparatorChar);
+            string[] splitGrp = adminName.Split('\\');
             Debug("IsLocalAdministrator: adminName split => [{0}]", splitGrp[1]);
             bool retVal = false;
             using (DirectoryEntry machine = new DirectoryEntry(@"WinNT://" + Environment.MachineName))
