@@ -13,7 +13,7 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $missing
 fi
 
-dotnet build LANDETRO.Directory.sln -nologo -v quiet
+dotnet build LANDETRO.Directory.slnx -nologo -v quiet
 
 [ "${1:-}" = "--no-test" ] && exit 0
 
