@@ -21,7 +21,7 @@ nuget_root=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: /
 runner="$nuget_root/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 mkdir -p TestResults
 set +e
-mono "$runner" tests/LANDETRO.Tests/bin/Debug/net48/LANDETRO.Tests.dll -noappdomain -xml TestResults/results.xml
+mono "$runner" tests/LANDETRO.Tests/bin/Debug/net48/LANDETRO.Tests.dll -xml TestResults/results.xml
 status=$?
 set -e
 python3 - <<'PY'

@@ -69,9 +69,12 @@ namespace LANDETRO.Directory.Data
             get { return DateTime.Now > createdDate.Add(TimeToLive); }
         }
 
+        /// <summary>
+        /// Whether the service authenticated it; whether that has since expired is IsExpired.
+        /// </summary>
         public bool IsAuthenticated
         {
-            get { return isAuthenticated && !IsExpired; }
+            get { return isAuthenticated; }
         }
 
         public string AuthenticationType
