@@ -21,7 +21,6 @@ namespace LANDETRO.Directory.Data
         UserPassworedHistoryConflict,
         UserPasswordTooRecent,
         ObjectAlreadyExists,
-        ObjectNotFound,
         AccessDenied
     }
 

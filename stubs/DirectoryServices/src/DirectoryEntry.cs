@@ -108,7 +108,7 @@ namespace System.DirectoryServices
     public class DirectoryEntry : Component
     {
         readonly AdsPath adsPath;
-        readonly string path;
+        string path;
         readonly string username;
         readonly string password;
         readonly AuthenticationTypes authenticationType;
@@ -312,6 +312,37 @@ namespace System.DirectoryServices
                 return true;
             });
             newSchemaClassName = null;
+            properties = null;
+        }
+
+        /// <summary>
+        /// Gives the entry a new RDN ("CN=name"); it keeps its GUID, its subtree and its
+        /// memberships.
+        /// </summary>
+        public void Rename(string newName)
+        {
+            Bind();
+            string oldDn = Dn;
+            string parent = DirectoryData.ParentOf(oldDn);
+            string newDn = newName + (parent == null ? string.Empty : "," + parent);
+            DirectoryStore.Write(d =>
+            {
+                if (d.Find(newDn) != null)
+                    throw new DirectoryServicesCOMException("The object already exists.", -2147019886, "00000524: UpdErr: DSID-031A11E2, problem 6005 (ENTRY_EXISTS), data 0");
+                foreach (Record r in d.Scope(oldDn, SearchScope.Subtree).ToList())
+                    r.Dn = r.Dn.Substring(0, r.Dn.Length - oldDn.Length) + newDn;
+                foreach (List<object> members in d.Records.Where(g => g.Attributes.ContainsKey("member")).Select(g => g.Attributes["member"]))
+                    for (int i = 0; i < members.Count; i++)
+                        if (DirectoryData.SameDn(members[i] as string, oldDn))
+                            members[i] = newDn;
+                return true;
+            });
+            dn = newDn;
+            if (adsPath.Dn != null)
+            {
+                adsPath.Dn = newDn;
+                path = adsPath.Prefix + newDn;
+            }
             properties = null;
         }
 
