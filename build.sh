@@ -14,6 +14,8 @@ if [ -n "$missing" ]; then
 fi
 
 dotnet build LANDETRO.Directory.slnx -nologo -v quiet
+# The web application's folder takes its place in the installation layout beside the service.
+ln -sfn ../008_LANDETRODirectoryUI install/UI
 
 [ "${1:-}" = "--no-test" ] && exit 0
 

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace LANDETRO.Tests
 {
+    [Collection("Service")]
     public class DirectoryTests
     {
         const string Password = "Passw0rd!x";
