@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.SessionState;
 using LANDETRO.Common.WCF.Base;
 using LANDETRO.Directory.Service;
 using LANDETRO.Directory.WCF;
@@ -36,10 +37,17 @@ namespace LANDETRO.Tests
         /// <summary>
         /// A request context of the web app, as the gateway needs one.
         /// </summary>
-        public void EnterRequest()
+        public HttpContext EnterRequest(params HttpCookie[] cookies)
         {
             AppDomain.CurrentDomain.SetData(".appPath", AppFolder + Path.DirectorySeparatorChar);
-            HttpContext.Current = new HttpContext(new SimpleWorkerRequest("/", AppFolder + Path.DirectorySeparatorChar, string.Empty, string.Empty, new StringWriter()));
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            HttpContext context = new HttpContext(new SimpleWorkerRequest("/", AppFolder + Path.DirectorySeparatorChar, string.Empty, string.Empty, new StringWriter()));
+            foreach (HttpCookie cookie in cookies)
+                context.Request.Cookies.Add(cookie);
+            SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer(Guid.NewGuid().ToString("N"),
+                new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
+            HttpContext.Current = context;
+            return context;
         }
 
         public void Dispose()
