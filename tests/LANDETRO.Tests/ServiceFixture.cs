@@ -39,9 +39,17 @@ namespace LANDETRO.Tests
         /// </summary>
         public HttpContext EnterRequest(params HttpCookie[] cookies)
         {
+            return EnterRequest(null, cookies);
+        }
+
+        /// <summary>
+        /// A request context with the given extra request header.
+        /// </summary>
+        public HttpContext EnterRequest(string[] header, params HttpCookie[] cookies)
+        {
             AppDomain.CurrentDomain.SetData(".appPath", AppFolder + Path.DirectorySeparatorChar);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            HttpContext context = new HttpContext(new SimpleWorkerRequest("/", AppFolder + Path.DirectorySeparatorChar, string.Empty, string.Empty, new StringWriter()));
+            HttpContext context = new HttpContext(new WorkerRequest(AppFolder + Path.DirectorySeparatorChar, header));
             foreach (HttpCookie cookie in cookies)
                 context.Request.Cookies.Add(cookie);
             SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer(Guid.NewGuid().ToString("N"),
@@ -53,6 +61,27 @@ namespace LANDETRO.Tests
         public void Dispose()
         {
             host.Stop();
+        }
+    }
+
+    class WorkerRequest : SimpleWorkerRequest
+    {
+        readonly string[] header;
+
+        public WorkerRequest(string appFolder, string[] header)
+            : base("/", appFolder, string.Empty, string.Empty, new StringWriter())
+        {
+            this.header = header;
+        }
+
+        public override string[][] GetUnknownRequestHeaders()
+        {
+            return header == null ? new string[0][] : new[] { header };
+        }
+
+        public override string GetUnknownRequestHeader(string name)
+        {
+            return header != null && header[0] == name ? header[1] : null;
         }
     }
 
