@@ -31,8 +31,9 @@ namespace LANDETRO.Tests
         public void SignIn(string name)
         {
             service.EnterRequest();
-            if (AuthenticationSecurity.AuthenticateUser(name, Password, false) != AuthResult.Authenticated)
-                throw new InvalidOperationException("sign-in failed");
+            AuthResult result = AuthenticationSecurity.AuthenticateUser(name, Password, false);
+            if (result != AuthResult.Authenticated)
+                throw new InvalidOperationException("sign-in failed: " + result);
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Web;
 using System.Web.Hosting;
 using System.Web.SessionState;
 using LANDETRO.Common.WCF.Base;
+using LANDETRO.Directory.API;
 using LANDETRO.Directory.Service;
 using LANDETRO.Directory.WCF;
 using Xunit;
@@ -32,6 +33,13 @@ namespace LANDETRO.Tests
             WCFClientSettings.Write(settings, Path.Combine(AppFolder, "Settings", "WCFClientSettings.xml"));
             WCFEnvironment.ClientSettingsPath = Path.Combine(AppFolder, "Settings");
             Assert.True(host.Start());
+
+            // The services make their instances on their first calls, from this process's settings:
+            // make them now, before a request context turns this process into the web app.
+            using (WCFClient<ISecurity> security = new WCFClient<ISecurity>(AuthenticationType.Windows))
+                security.Client.ValidateCredentials("nobody", "none");
+            using (WCFClient<IManagement> management = new WCFClient<IManagement>(AuthenticationType.Windows))
+                management.Client.GetAllGroups(string.Empty);
         }
 
         /// <summary>
