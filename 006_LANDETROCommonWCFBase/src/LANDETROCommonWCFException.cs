@@ -33,5 +33,13 @@ namespace LANDETRO.Common.WCF.Base
             this.strLocalizedID = LocalizedPrefix + "." + error.ToString();
             this.iEventID = (int)error;
         }
+
+        /// <summary>
+        /// Rebuilds the exception that a client receives as a fault's detail.
+        /// </summary>
+        protected LANDETROCommonWCFException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+        }
     }
 }

@@ -1,0 +1,109 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
+using LANDETRO.Common.Utilities;
+using LANDETRO.Common.WCF;
+using LANDETRO.Common.WCF.Base;
+using LANDETRO.Example;
+using Xunit;
+
+namespace LANDETRO.Tests
+{
+    /// <summary>
+    /// The common WCF authentication framework, hosted as the example hosts it.
+    /// </summary>
+    [Collection("Service")]
+    public class CommonWCFTests
+    {
+        const string Password = "Plain0Passw";
+        static readonly Uri Forms = new Uri("net.tcp://localhost:58311/Forms");
+        static readonly Uri Multiple = new Uri("net.tcp://localhost:58312/Multiple");
+
+        public CommonWCFTests(ServiceFixture service)
+        {
+        }
+
+        static string DirectoryUser()
+        {
+            string name = "f" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            bool existed;
+            new ADHelper(TestDirectory.LdapRoot).AddUser(name, name + "@landetro.local", Password, TestDirectory.UsersPath, out existed);
+            return name;
+        }
+
+        static string Call(Uri address, string name, string password, CustomMessageInspector inspector)
+        {
+            Thread.CurrentPrincipal = new LANDETROPrincipal(new FormsIdentity(name, password));
+            return Program.Call(address, inspector);
+        }
+
+        static FormsClientMessageInspector SendIdentity()
+        {
+            return new FormsClientMessageInspector { AuthenticationMode = Authentication.SendUserIdentity };
+        }
+
+        [Fact]
+        public void FormsUsersReachTheOperationWithTheRightPasswordOnly()
+        {
+            string name = DirectoryUser();
+            ServiceHost host = Program.Host(1, "Tests", Forms);
+            try
+            {
+                Assert.Equal("FormsIdentity [" + name + "] authenticated=True", Call(Forms, name, Password, SendIdentity()));
+                Assert.Equal("refused: FaultException<LANDETROCommonWCFException> AccountNameIncorrect", Call(Forms, name, "wrong", SendIdentity()));
+                Assert.StartsWith("WindowsIdentity", Call(Forms, name, Password, new FormsClientMessageInspector()));
+
+                FormsIdentity expired = new FormsIdentity(name, Password);
+                typeof(ExpirableIdentity).GetField("createdDate", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(expired, DateTime.Now.AddMinutes(-31));
+                Thread.CurrentPrincipal = new LANDETROPrincipal(expired);
+                Assert.Equal("refused: FaultException<LANDETROCommonWCFException> IdentityExpired", Program.Call(Forms, SendIdentity()));
+            }
+            finally
+            {
+                host.Close();
+            }
+        }
+
+        [Fact]
+        public void SeveralMethodsAreChosenByTheMethodHeader()
+        {
+            string name = DirectoryUser();
+            ServiceHost host = Program.Host(3, "Tests", Multiple);
+            try
+            {
+                Assert.Equal("FormsIdentity [" + name + "] authenticated=True", Call(Multiple, name, Password, SendIdentity()));
+                Assert.Equal("refused: FaultException<LANDETROCommonWCFException> Unknown",
+                    Call(Multiple, name, Password, new WindowsClientMessageInspector { AuthenticationMode = Authentication.SendUserIdentity }));
+            }
+            finally
+            {
+                host.Close();
+            }
+        }
+
+        [Fact]
+        public void OneTimePasswordsAreNotSupported()
+        {
+            Assert.Throws<NotSupportedException>(() => SecurityFactory.CreateAuthenticationManager(4, "Tests"));
+            Assert.Throws<NotSupportedException>(() => SecurityFactory.CreateAuthorizationPolicy(5));
+            Assert.Single(SecurityFactory.CreateAuthorizationPolicy(3));
+        }
+
+        [Fact]
+        public void TheLockWaitsWhileItIsHeld()
+        {
+            string name = "LANDETRO.Tests." + Guid.NewGuid().ToString("N");
+            Stopwatch watch = Stopwatch.StartNew();
+            using (CrossProcessLockFactory.CreateCrossProcessLock(name))
+                Task.Run(() => { using (CrossProcessLockFactory.CreateCrossProcessLock(TimeSpan.FromMilliseconds(300), name)) { } }).Wait();
+            Assert.True(watch.ElapsedMilliseconds >= 300);
+
+            watch.Restart();
+            Task.Run(() => { using (CrossProcessLockFactory.CreateCrossProcessLock(TimeSpan.FromSeconds(5), name)) { } }).Wait();
+            Assert.True(watch.ElapsedMilliseconds < 3000);
+        }
+    }
+}
