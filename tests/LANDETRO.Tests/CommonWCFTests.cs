@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
-using System.Threading.Tasks;
 using LANDETRO.Common.Utilities;
 using LANDETRO.Common.WCF;
 using LANDETRO.Common.WCF.Base;
@@ -98,12 +97,19 @@ namespace LANDETRO.Tests
             string name = "LANDETRO.Tests." + Guid.NewGuid().ToString("N");
             Stopwatch watch = Stopwatch.StartNew();
             using (CrossProcessLockFactory.CreateCrossProcessLock(name))
-                Task.Run(() => { using (CrossProcessLockFactory.CreateCrossProcessLock(TimeSpan.FromMilliseconds(300), name)) { } }).Wait();
+                OtherThread(() => { using (CrossProcessLockFactory.CreateCrossProcessLock(TimeSpan.FromMilliseconds(300), name)) { } });
             Assert.True(watch.ElapsedMilliseconds >= 300);
 
             watch.Restart();
-            Task.Run(() => { using (CrossProcessLockFactory.CreateCrossProcessLock(TimeSpan.FromSeconds(5), name)) { } }).Wait();
+            OtherThread(() => { using (CrossProcessLockFactory.CreateCrossProcessLock(TimeSpan.FromSeconds(5), name)) { } });
             Assert.True(watch.ElapsedMilliseconds < 3000);
+        }
+
+        static void OtherThread(ThreadStart work)
+        {
+            Thread thread = new Thread(work);
+            thread.Start();
+            thread.Join();
         }
     }
 }
