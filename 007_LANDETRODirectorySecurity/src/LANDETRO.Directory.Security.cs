@@ -164,7 +164,7 @@ namespace LANDETRO.Directory.Security
             if (!string.IsNullOrEmpty(method) && (method.Equals("Authenticate") ||
                                                     method.Equals("ResetPassword")))
             {
-                //Check if error is disabled, expired or changed password....if `so` allow authentication success to go through
+                //Check if error is disabled, expired or must-change password....if `so` allow authentication success to go through
                 switch (ex.Detail.GetMessageEventLogID())
                 {
                     case (int)LANDETRODirectoryError.UserIsDisabled:
