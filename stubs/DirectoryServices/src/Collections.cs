@@ -147,13 +147,21 @@ namespace System.DirectoryServices
 
         public bool Contains(object value)
         {
-            return values.Any(v => Equals(v, value) || (v is string && value is string && ((string)v).Equals((string)value, StringComparison.OrdinalIgnoreCase)));
+            return values.Any(v => Same(v, value));
         }
 
         public void Remove(object value)
         {
-            values.RemoveAll(v => Equals(v, value) || (v is string && value is string && ((string)v).Equals((string)value, StringComparison.OrdinalIgnoreCase)));
+            values.RemoveAll(v => Same(v, value));
             Changed();
+        }
+
+        /// <summary>
+        /// Values are the same when equal, strings ignoring case.
+        /// </summary>
+        static bool Same(object a, object b)
+        {
+            return Equals(a, b) || (a is string && b is string && ((string)a).Equals((string)b, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Clear()

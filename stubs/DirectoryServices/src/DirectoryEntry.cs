@@ -293,7 +293,7 @@ namespace System.DirectoryServices
                 if (schemaClassName != null)
                 {
                     if (record != null)
-                        throw new DirectoryServicesCOMException("The object already exists.", -2147019886, "00000524: UpdErr: DSID-031A11E2, problem 6005 (ENTRY_EXISTS), data 0");
+                        throw AlreadyExists();
                     if (d.Find(DirectoryData.ParentOf(entryDn)) == null)
                         throw NoSuchObject();
                     record = new Record { Dn = entryDn };
@@ -328,7 +328,7 @@ namespace System.DirectoryServices
             DirectoryStore.Write(d =>
             {
                 if (d.Find(newDn) != null)
-                    throw new DirectoryServicesCOMException("The object already exists.", -2147019886, "00000524: UpdErr: DSID-031A11E2, problem 6005 (ENTRY_EXISTS), data 0");
+                    throw AlreadyExists();
                 foreach (Record r in d.Scope(oldDn, SearchScope.Subtree).ToList())
                     r.Dn = r.Dn.Substring(0, r.Dn.Length - oldDn.Length) + newDn;
                 foreach (List<object> members in d.Records.Where(g => g.Attributes.ContainsKey("member")).Select(g => g.Attributes["member"]))
@@ -379,6 +379,11 @@ namespace System.DirectoryServices
                 default:
                     throw new NotSupportedException(methodName);
             }
+        }
+
+        static DirectoryServicesCOMException AlreadyExists()
+        {
+            return new DirectoryServicesCOMException("The object already exists.", -2147019886, "00000524: UpdErr: DSID-031A11E2, problem 6005 (ENTRY_EXISTS), data 0");
         }
 
         internal static DirectoryServicesCOMException NoSuchObject()

@@ -94,7 +94,7 @@ namespace System.DirectoryServices
 
         public Record FindByGuid(byte[] guid)
         {
-            return Records.FirstOrDefault(r => r.Get("objectGuid") is byte[] && ((byte[])r.Get("objectGuid")).SequenceEqual(guid));
+            return Records.FirstOrDefault(r => (r.Get("objectGuid") as byte[] ?? new byte[0]).SequenceEqual(guid));
         }
 
         public IEnumerable<Record> Scope(string baseDn, SearchScope scope)
