@@ -7,6 +7,7 @@ using LANDETRO.Directory.API;
 using LANDETRO.Directory.Data;
 using LANDETRO.Directory.WCF;
 using Xunit;
+using static LANDETRO.Tests.ServiceFixture;
 
 namespace LANDETRO.Tests
 {
@@ -20,15 +21,6 @@ namespace LANDETRO.Tests
         }
 
         /// <summary>
-        /// Calls the management service as the installation starter does: as this machine's administrator.
-        /// </summary>
-        static T Admin<T>(Func<IManagement, T> call)
-        {
-            using (WCFClient<IManagement> client = new WCFClient<IManagement>(AuthenticationType.Windows))
-                return call(client.Client);
-        }
-
-        /// <summary>
         /// Calls it as the gateway does: as the signed-in user.
         /// </summary>
         static T As<T>(GFIDSPrincipal user, Func<IManagement, T> call)
@@ -36,18 +28,6 @@ namespace LANDETRO.Tests
             Thread.CurrentPrincipal = user;
             using (WCFClient<IManagement> client = new WCFClient<IManagement>(AuthenticationType.User))
                 return call(client.Client);
-        }
-
-        static GFIDSPrincipal SignIn(string name, string password)
-        {
-            Thread.CurrentPrincipal = new GFIDSPrincipal(new GFIDSIdentity(name, password));
-            using (WCFClient<ISecurity> client = new WCFClient<ISecurity>(AuthenticationType.User))
-                return client.Client.Authenticate(name, password);
-        }
-
-        static string Unique(string prefix)
-        {
-            return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
         static User NewUser(string name, bool mustChange = false)
@@ -64,8 +44,8 @@ namespace LANDETRO.Tests
         [Fact]
         public void CreatedUserSignsInAndIsInItsGroups()
         {
-            string groupGuid = Admin(m => m.AddGroup(new Group { Name = Unique("g"), DisplayName = "G" }));
-            string name = Unique("u");
+            string groupGuid = Admin(m => m.AddGroup(new Group { Name = TestDirectory.Unique("g"), DisplayName = "G" }));
+            string name = TestDirectory.Unique("u");
             string guid = Admin(m => m.AddUserWithGroups(NewUser(name), new[] { groupGuid, "", null }));
 
             GFIDSPrincipal principal = SignIn(name, Password);
@@ -77,7 +57,7 @@ namespace LANDETRO.Tests
         [Fact]
         public void UsersAreListedReadUpdatedAndDeleted()
         {
-            string name = Unique("u");
+            string name = TestDirectory.Unique("u");
             string guid = Admin(m => m.AddUser(NewUser(name)));
             Assert.Contains(Admin(m => m.GetAllUsers(name.Substring(0, 5))), u => u.ObjectGuid == guid);
             Assert.Contains(Admin(m => m.GetAllUsers("")), u => u.ObjectGuid == guid);
@@ -107,7 +87,7 @@ namespace LANDETRO.Tests
         [Fact]
         public void UnlockingLetsALockedUserSignInAgain()
         {
-            string name = Unique("u");
+            string name = TestDirectory.Unique("u");
             string guid = Admin(m => m.AddUser(NewUser(name)));
             for (int i = 0; i < 5; i++)
                 Assert.Throws<FaultException<GFIDSError>>(() => SignIn(name, "wrong"));
@@ -121,7 +101,7 @@ namespace LANDETRO.Tests
         [Fact]
         public void GroupsAreCreatedListedUpdatedAndDeleted()
         {
-            string name = Unique("grp");
+            string name = TestDirectory.Unique("grp");
             string guid = Admin(m => m.AddGroup(new Group { Name = name, DisplayName = "Sales", EmailAddress = "s@x.local", ProxyAddresses = new List<string> { "t@x.local" } }));
             Assert.Equal(new[] { guid }, Admin(m => m.GetAllGroups(name)).Select(g => g.ObjectGuid));
             Assert.Contains(Admin(m => m.GetAllGroups("")), g => g.Name == "LANDETROAdministrators" && g.DisplayName == "LANDETRO Administrators");
@@ -142,9 +122,9 @@ namespace LANDETRO.Tests
         [Fact]
         public void MembersAreAddedListedAndRemoved()
         {
-            string parent = Admin(m => m.AddGroup(new Group { Name = Unique("p"), DisplayName = "P" }));
-            string child = Admin(m => m.AddGroup(new Group { Name = Unique("c"), DisplayName = "C" }));
-            string user = Admin(m => m.AddUser(NewUser(Unique("u"))));
+            string parent = Admin(m => m.AddGroup(new Group { Name = TestDirectory.Unique("p"), DisplayName = "P" }));
+            string child = Admin(m => m.AddGroup(new Group { Name = TestDirectory.Unique("c"), DisplayName = "C" }));
+            string user = Admin(m => m.AddUser(NewUser(TestDirectory.Unique("u"))));
             Admin(m => { m.AddItemToGroup(user, parent); m.AddItemToGroup(child, parent); m.AddItemToGroup(user, parent); return 0; });
 
             List<LANDETROEntry> items = Admin(m => m.GetAllItemsInGroup(parent));
@@ -161,7 +141,7 @@ namespace LANDETRO.Tests
         [Fact]
         public void PasswordsAreResetWithTheOldOneOrElevatedButNotWeak()
         {
-            string name = Unique("u");
+            string name = TestDirectory.Unique("u");
             Admin(m => m.AddUser(NewUser(name, mustChange: true)));
             GFIDSPrincipal self = new GFIDSPrincipal(new GFIDSIdentity(name, Password));
 
@@ -179,12 +159,12 @@ namespace LANDETRO.Tests
         [Fact]
         public void ANonAdministratorMayReadButNotWrite()
         {
-            string name = Unique("u");
+            string name = TestDirectory.Unique("u");
             string guid = Admin(m => m.AddUser(NewUser(name)));
             GFIDSPrincipal user = SignIn(name, Password);
 
             Assert.NotEmpty(As(user, m => m.GetAllGroups("")));
-            Assert.Equal("AccessDenied", Fault(() => As(user, m => m.AddGroup(new Group { Name = Unique("g"), DisplayName = "G" }))).Message);
+            Assert.Equal("AccessDenied", Fault(() => As(user, m => m.AddGroup(new Group { Name = TestDirectory.Unique("g"), DisplayName = "G" }))).Message);
             Assert.Equal("AccessDenied", Fault(() => As(user, m => m.ResetPasswordElevated(name, "NewPassw0rd"))).Message);
 
             User own = As(user, m => m.GetUser(guid));

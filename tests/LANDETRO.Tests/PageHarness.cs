@@ -90,25 +90,13 @@ namespace LANDETRO.Tests
             public override Stream InputStream { get { return stream; } }
         }
 
-        public static void Admin(Action<IManagement> call)
-        {
-            using (WCFClient<IManagement> client = new WCFClient<IManagement>(AuthenticationType.Windows))
-                call(client.Client);
-        }
-
         /// <summary>
         /// Leaves the given user the only user of LANDETROAdministrators.
         /// </summary>
         public static string OnlyAdministrator(string userGuid)
         {
-            string admins = null;
-            Admin(m =>
-            {
-                admins = m.GetAllGroups("LANDETROAdministrators").Single().ObjectGuid;
-                foreach (User member in m.GetAllUsersInGroup(admins))
-                    m.RemoveItemFromGroup(member.ObjectGuid, admins);
-                m.AddItemToGroup(userGuid, admins);
-            });
+            string admins = ServiceFixture.ClearAdministrators();
+            ServiceFixture.Admin(m => m.AddItemToGroup(userGuid, admins));
             return admins;
         }
     }

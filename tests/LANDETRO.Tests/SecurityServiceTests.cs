@@ -13,6 +13,7 @@ using LANDETRO.Directory.UI.Gateway;
 using LANDETRO.Directory.UI.Gateway.Communication;
 using LANDETRO.Directory.WCF;
 using Xunit;
+using static LANDETRO.Tests.ServiceFixture;
 
 namespace LANDETRO.Tests
 {
@@ -25,13 +26,6 @@ namespace LANDETRO.Tests
         public SecurityServiceTests(ServiceFixture service)
         {
             this.service = service;
-        }
-
-        static GFIDSPrincipal SignIn(string name, string password)
-        {
-            Thread.CurrentPrincipal = new GFIDSPrincipal(new GFIDSIdentity(name, password));
-            using (WCFClient<ISecurity> client = new WCFClient<ISecurity>(AuthenticationType.User))
-                return client.Client.Authenticate(name, password);
         }
 
         static bool Validate(string name, string password)

@@ -1,10 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.SessionState;
 using LANDETRO.Common.WCF.Base;
 using LANDETRO.Directory.API;
+using LANDETRO.Directory.Data;
 using LANDETRO.Directory.Service;
 using LANDETRO.Directory.WCF;
 using Xunit;
@@ -69,6 +72,44 @@ namespace LANDETRO.Tests
         public void Dispose()
         {
             host.Stop();
+        }
+
+        /// <summary>
+        /// Signs in through ISecurity as the gateway does: the credentials as the thread's identity.
+        /// </summary>
+        public static GFIDSPrincipal SignIn(string name, string password)
+        {
+            Thread.CurrentPrincipal = new GFIDSPrincipal(new GFIDSIdentity(name, password));
+            using (WCFClient<ISecurity> client = new WCFClient<ISecurity>(AuthenticationType.User))
+                return client.Client.Authenticate(name, password);
+        }
+
+        /// <summary>
+        /// Calls the management service as the installation starter does: as this machine's administrator.
+        /// </summary>
+        public static T Admin<T>(Func<IManagement, T> call)
+        {
+            using (WCFClient<IManagement> client = new WCFClient<IManagement>(AuthenticationType.Windows))
+                return call(client.Client);
+        }
+
+        public static void Admin(Action<IManagement> call)
+        {
+            Admin(m => { call(m); return 0; });
+        }
+
+        /// <summary>
+        /// Empties LANDETROAdministrators of its users; its guid.
+        /// </summary>
+        public static string ClearAdministrators()
+        {
+            return Admin(m =>
+            {
+                string admins = m.GetAllGroups("LANDETROAdministrators").Single().ObjectGuid;
+                foreach (User member in m.GetAllUsersInGroup(admins))
+                    m.RemoveItemFromGroup(member.ObjectGuid, admins);
+                return admins;
+            });
         }
     }
 

@@ -35,11 +35,19 @@ namespace LANDETRO.Tests
         }
 
         /// <summary>
+        /// A name no test has used yet.
+        /// </summary>
+        public static string Unique(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
+        /// <summary>
         /// A user whose directory password is the salted form of the given one, as the service sets it.
         /// </summary>
         public static string AddUser(string password, bool mustChange = false)
         {
-            string name = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            string name = Unique("u");
             bool existed;
             new ADHelper(LdapRoot + BaseDN).AddUser(name, name + "@landetro.local", Secure.SecurePassword(password, name), UsersPath, mustChange, out existed);
             return name;

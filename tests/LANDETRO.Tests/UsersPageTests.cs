@@ -4,6 +4,7 @@ using LANDETRO.Directory.UI.Controllers;
 using LANDETRO.Directory.UI.Models;
 using Xunit;
 using static LANDETRO.Tests.PageHarness;
+using static LANDETRO.Tests.ServiceFixture;
 
 namespace LANDETRO.Tests
 {
@@ -19,7 +20,7 @@ namespace LANDETRO.Tests
 
         static string NewName()
         {
-            return "w" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            return TestDirectory.Unique("w");
         }
 
         User[] AllUsers()
