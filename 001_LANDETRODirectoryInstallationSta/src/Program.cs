@@ -73,8 +73,7 @@ namespace LANDETRO.Directory.Installation.Starter
 			{
 				username = "Administrator";
 				email = "administrator@directory.example";
-				password = "Password123456";
-				password = "Password123456";
+				password = System.Configuration.ConfigurationManager.AppSettings["DefaultAdminPassword"];
 				path = Path.Combine(System.IO.Directory.GetParent(Assembly.GetAssembly(typeof(Program)).Location).Parent.Parent.FullName, "UI");
 				wcf_bin_path =
 					Path.Combine(System.IO.Directory.GetParent(Assembly.GetAssembly(typeof(Program)).Location).Parent.Parent.FullName,
@@ -350,7 +349,7 @@ namespace LANDETRO.Directory.Installation.Starter
 				catch (Exception ex)
 				{
 					Trace.WriteLine("error: Failed to start service");
-					Trace.WriteLine("error: Failed to start service \"{0}\", reason: " + ex.ToString(), tcpService);
+					Trace.WriteLine(string.Format("error: Failed to start service \"{0}\", reason: {1}", tcpService, ex));
 					switch (service.Status)
 					{
 						case ServiceControllerStatus.ContinuePending:

@@ -244,15 +244,18 @@ namespace LANDETRO.Common.Utilities
                         foreach (DirectoryEntry grandChild in child.Children)
                         {
                             DeleteObject(grandChild.Path);
+                            grandChild.Dispose();
                         }
 
                         DirectoryEntries entries = child.Children;
                         foreach (DirectoryEntry entry in entries)
                         {
                             child.Children.Remove(entry);
+                            entry.Dispose();
                         }
 
-                        child.Parent.Children.Remove(child);
+                        using (DirectoryEntry childParent = child.Parent)
+                            childParent.Children.Remove(child);
                         parent.CommitChanges();
                         return true;
                     }

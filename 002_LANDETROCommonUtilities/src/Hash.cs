@@ -15,14 +15,14 @@ namespace LANDETRO.Common.Utilities
 
         public static string ComputeSHA256(params string[] args)
         {
-            SHA256 sha256 = SHA256.Create();
-            return ComputeHash(sha256, args);
+            using (SHA256 sha256 = SHA256.Create())
+                return ComputeHash(sha256, args);
         }
 
         public static string ComputeSHA128(params string[] args)
         {
-            SHA1 sha1 = SHA1.Create();
-            return ComputeHash(sha1, args);
+            using (SHA1 sha1 = SHA1.Create())
+                return ComputeHash(sha1, args);
         }
 
         private static string ComputeHash(HashAlgorithm hashAlgo, params string[] args)

@@ -182,7 +182,7 @@ namespace LANDETRO.Common.Utilities
             if (baseStream == null)
                 throw new ObjectDisposedException("baseStream");
 
-            ms.Seek(0, SeekOrigin.Begin);
+            ms.SetLength(0);
             ms.Write(buffer, offset, count);
             ms.Seek(0, SeekOrigin.Begin);
 

@@ -23,6 +23,11 @@ namespace LANDETRO.Common.Utilities
                     owned = globalMutex.WaitOne(timeToWait);
                 }
             }
+            catch (AbandonedMutexException)
+            {
+                // The previous holder ended without releasing the mutex; it is now ours.
+                owned = true;
+            }
             catch (Exception )
             {
                 throw;
@@ -38,6 +43,7 @@ namespace LANDETRO.Common.Utilities
             {
                 globalMutex.ReleaseMutex();
             }
+            globalMutex?.Close();
             globalMutex = null;
         }
 

@@ -174,7 +174,7 @@ namespace LANDETRO.Common.DirectoryElements
                     var flag = entry.GetProperty<int>(propertyName);
                     if ((flag & UF_LOCKOUT) == UF_LOCKOUT) user.IsLocked = true;
                     if ((flag & UF_PASSWORD_EXPIRED) == UF_PASSWORD_EXPIRED) user.IsExpired = true;
-                    if ((flag & UF_DONT_EXPIRE_PASSWD) == UF_DONT_EXPIRE_PASSWD) user.PasswordNeverExpires = true;
+                    if ((entry.GetProperty<int>("userAccountControl") & UF_DONT_EXPIRE_PASSWD) == UF_DONT_EXPIRE_PASSWD) user.PasswordNeverExpires = true;
 
                     // Runs last, so a record whose objectGuid is missing throws here after the
                     // other fields are already filled.

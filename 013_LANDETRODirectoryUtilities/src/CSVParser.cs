@@ -89,7 +89,7 @@ namespace LANDETRO.Directory.Utilities
                         {
                             // The length check makes a lone quote open a field rather than count
                             // as an empty quoted one.
-                            if (nextLine[i].Length > 1 && nextLine[i].TrimEnd().EndsWith(Quote) && !EndsWithEvenReoccuranceOf(nextLine[i], '"'))
+                            if (nextLine[i].Length > 1 && nextLine[i].TrimEnd().EndsWith(Quote) && !EndsWithEvenReoccuranceOf(nextLine[i].Substring(1), '"'))
                             {
                                 parsedLine.Add((nextLine[i]).Substring(1, nextLine[i].Length - 2).Replace(QuotedQuote, Quote));
 

@@ -179,7 +179,9 @@ namespace LANDETRO.Directory.Utilities
                 if (inputPtr != IntPtr.Zero)
                 {
                     // The struct copy only points at the BSTR. That is why the BSTR is freed on
-                    // its own, above.
+                    // its own, above; DestroyStructure frees the account name that StructureToPtr
+                    // allocated.
+                    Marshal.DestroyStructure(inputPtr, typeof(NET_VALIDATE_PASSWORD_CHANGE_INPUT_ARG));
                     Marshal.FreeHGlobal(inputPtr);
                 }
             }

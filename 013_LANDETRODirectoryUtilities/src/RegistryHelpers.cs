@@ -28,6 +28,7 @@ namespace LANDETRO.Directory.Utilities
                 if (key != null)
                 {
                     currentLanguage = (string)key.GetValue("Language");
+                    key.Close();
                     if (currentLanguage != null && (currentLanguage.Equals("en") || currentLanguage.Equals("de") || currentLanguage.Equals("it") || currentLanguage.Equals("es")))
                     {
                         return currentLanguage;

@@ -42,6 +42,17 @@ namespace LANDETRO.Tests
             using (InflaterOutputStream inflater = new InflaterOutputStream(output, true))
                 inflater.Write(packed.ToArray(), 0, (int)packed.Length);
             Assert.Equal(text, output.ToArray());
+
+            // Written in pieces, the second shorter than the first.
+            int half = (int)packed.Length / 2;
+            output = new MemoryStream();
+            using (InflaterOutputStream inflater = new InflaterOutputStream(output, true))
+            {
+                inflater.Write(packed.ToArray(), 0, half);
+                inflater.Write(packed.ToArray(), half, 4);
+                inflater.Write(packed.ToArray(), half + 4, (int)packed.Length - half - 4);
+            }
+            Assert.Equal(text, output.ToArray());
         }
 
         [Fact]

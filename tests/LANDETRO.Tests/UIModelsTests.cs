@@ -65,7 +65,7 @@ namespace LANDETRO.Tests
         [Fact]
         public void CsvParserKeepsQuotedCommasDoubledQuotesAndLineBreaks()
         {
-            string csv = "a,\"b,c\",\"say \"\"hi\"\"\"\r\n1,\"two\r\nlines\",3\r\n";
+            string csv = "a,\"b,c\",\"say \"\"hi\"\"\"\r\n1,\"two\r\nlines\",3\r\nx,\"\",y\r\n";
             using (CSVParser parser = new CSVParser(new System.IO.StreamReader(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(csv)))))
             {
                 var lines = parser.Parse();
@@ -73,6 +73,7 @@ namespace LANDETRO.Tests
                 Assert.Equal(3, lines[1].Count);
                 Assert.Contains("two", lines[1][1]);
                 Assert.Contains("lines", lines[1][1]);
+                Assert.Equal(new[] { "x", "", "y" }, lines[2]);
             }
         }
     }

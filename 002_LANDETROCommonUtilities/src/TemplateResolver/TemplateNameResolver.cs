@@ -110,12 +110,12 @@ namespace LANDETRO.Common.Utilities.TemplateResolver
                     return templateUrl;
                 }
                 Logger.Error("(Retry in English) notification template[{0}] does not exist", LoggingCategory, templateUrl);
-                throw new TemplateResolverException(TemplateResolverErrors.Unknown,
+                throw new TemplateResolverException(TemplateResolverErrors.TemplateNotFound,
                     new System.Exception(string.Format(CultureInfo.InvariantCulture, "Template [{0}] was not found", templateUrl)));
             }
 
             Logger.Error("Notification template[{0}] does not exist", LoggingCategory, templateUrl);
-            throw new TemplateResolverException(TemplateResolverErrors.Unknown,
+            throw new TemplateResolverException(TemplateResolverErrors.TemplateNotFound,
                 new System.Exception(string.Format(CultureInfo.InvariantCulture, "Template [{0}] was not found", templateUrl)));
         }
     }

@@ -197,7 +197,7 @@ namespace System.DirectoryServices
                 view["memberOf"] = memberOf;
             if (r.Is("user"))
             {
-                int computed = (int)(r.GetLong("userAccountControl") & UF_DONT_EXPIRE_PASSWD);
+                int computed = 0;
                 if (IsLocked(r)) computed |= UF_LOCKOUT;
                 if (IsExpired(r)) computed |= UF_PASSWORD_EXPIRED;
                 view["msDS-User-Account-Control-Computed"] = new List<object> { computed };
