@@ -22,7 +22,7 @@ namespace LANDETRO.Common.WCF
         public override System.Collections.ObjectModel.ReadOnlyCollection<System.IdentityModel.Policy.IAuthorizationPolicy> Authenticate(System.Collections.ObjectModel.ReadOnlyCollection<System.IdentityModel.Policy.IAuthorizationPolicy> authPolicy, Uri listenUri, ref System.ServiceModel.Channels.Message message)
         {
             var idx = message.Headers.FindHeader("FormsIdentity", "http://www.vendor.example");
-            if (idx > 0)
+            if (idx >= 0)
             {
                 var fPrincipal = message.Headers.GetHeader<LANDETRO.Common.WCF.Base.FormsIdentity>(idx);
                 Logger.Info("Use Forms Authentication: {0}", Category, fPrincipal.Name);

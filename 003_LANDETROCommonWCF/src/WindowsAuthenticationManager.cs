@@ -26,7 +26,7 @@ namespace LANDETRO.Common.WCF
         public override ReadOnlyCollection<IAuthorizationPolicy> Authenticate(ReadOnlyCollection<IAuthorizationPolicy> authPolicy, Uri listenUri, ref System.ServiceModel.Channels.Message message)
         {
             var idx = message.Headers.FindHeader("WindowsIdentity", "http://www.vendor.example");
-            if (idx > 0)
+            if (idx >= 0)
             {
                 var wName = message.Headers.GetHeader<string>(idx);
                 Logger.Info("Use Windows Authentication: {0}", Category, wName);
@@ -45,7 +45,7 @@ namespace LANDETRO.Common.WCF
             else
             {
                 idx = message.Headers.FindHeader("LANDETROWindowsIdentity", "http://www.vendor.example");
-                if (idx > 0)
+                if (idx >= 0)
                 {
                     var wPrincipal = message.Headers.GetHeader<LANDETROWindowsIdentity>(idx);
                     IPrincipal landetroPrincipal;

@@ -76,7 +76,8 @@ namespace LANDETRO.Common.Authentication
                             // Zero or several matches leave user null, so callers must treat a
                             // null return as "not uniquely resolved".
                             if (result.Count == 1)
-                                user = result[0].GetDirectoryEntry().ConvertToUser();
+                                using (DirectoryEntry entry = result[0].GetDirectoryEntry())
+                                    user = entry.ConvertToUser();
                         }
                     }
                 }

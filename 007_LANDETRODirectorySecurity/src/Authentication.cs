@@ -332,7 +332,8 @@ namespace LANDETRO.Directory.Security
 							// no user.
 							if (results.Count == 1)
 							{
-								saltUser = results[0].GetDirectoryEntry().ConvertToUser();
+								using (DirectoryEntry entry = results[0].GetDirectoryEntry())
+									saltUser = entry.ConvertToUser();
 							}
 						}
 					}
@@ -397,7 +398,9 @@ namespace LANDETRO.Directory.Security
 							{
 								//we should only find one user
 
-								User user = results[0].GetDirectoryEntry().ConvertToUser();
+								User user;
+								using (DirectoryEntry entry = results[0].GetDirectoryEntry())
+									user = entry.ConvertToUser();
 
 								// The identity keeps the password as passed in, not the value
 								// produced by SecurePassword.
@@ -438,7 +441,7 @@ namespace LANDETRO.Directory.Security
 				}
 
 				Diagnostic.DebugError("Authenticate: FailedC with {0}", Category, dsEx.ToString());
-				throw new FaultException<LANDETRODirectoryException>(new LANDETRODirectoryException(LANDETRODirectoryError.BadUserNameAndOrPassword), dsEx.ToString());
+				throw new FaultException<LANDETRODirectoryException>(new LANDETRODirectoryException(LANDETRODirectoryError.BadUserNameAndOrPassword), "Bad user name and/or password");
 			}
 			catch (COMException)
 			{

@@ -32,7 +32,7 @@ namespace LANDETRO.Directory.Security
         public override ReadOnlyCollection<IAuthorizationPolicy> Authenticate(ReadOnlyCollection<IAuthorizationPolicy> authPolicy, Uri listenUri, ref Message message)
         {
             int hdr = message.Headers.FindHeader("WindowsIdentity", "http://www.landetro.com");
-            if (hdr > 0) //Windows Identity
+            if (hdr >= 0) //Windows Identity
             {
                 string username = message.Headers.GetHeader<string>(hdr); //Default is Name\\User. Therefore, if split length is 2, most likely domain valid
 
@@ -51,6 +51,7 @@ namespace LANDETRO.Directory.Security
                             Debug("Authenticate: User found in built in roles Administrator");
                             message.Properties["Principal"] = AdminPrincipal;
                         }
+                        wIdent.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -86,7 +87,7 @@ namespace LANDETRO.Directory.Security
             {
                 hdr = message.Headers.FindHeader("FormsIdentity", "http://www.landetro.com");
                 
-                if (hdr > 0) //Forms Identity
+                if (hdr >= 0) //Forms Identity
                 {
                     GFIDSIdentity credentials = message.Headers.GetHeader<GFIDSIdentity>(hdr);
 

@@ -1,4 +1,8 @@
 using System;
+using System.Collections.ObjectModel;
+using System.IdentityModel.Policy;
+using System.Security.Principal;
+using System.ServiceModel.Channels;
 using System.Diagnostics;
 using System.Reflection;
 using System.ServiceModel;
@@ -80,6 +84,24 @@ namespace LANDETRO.Tests
             finally
             {
                 host.Close();
+            }
+        }
+
+        [Fact]
+        public void IdentityHeadersAreReadInTheFirstPlaceToo()
+        {
+            string name = DirectoryUser();
+            var policies = new ReadOnlyCollection<IAuthorizationPolicy>(new IAuthorizationPolicy[0]);
+            foreach (var test in new[] { Tuple.Create(1, MessageHeader.CreateHeader("FormsIdentity", "http://www.vendor.example", new FormsIdentity(name, Password))),
+                                         Tuple.Create(2, MessageHeader.CreateHeader("WindowsIdentity", "http://www.vendor.example", name)),
+                                         Tuple.Create(3, MessageHeader.CreateHeader("AuthMethod", "http://www.vendor.example", 1)) })
+            {
+                Message message = Message.CreateMessage(MessageVersion.Soap11, (string)null);
+                message.Headers.Add(test.Item2);
+                if (test.Item1 == 3)
+                    message.Headers.Add(MessageHeader.CreateHeader("FormsIdentity", "http://www.vendor.example", new FormsIdentity(name, Password)));
+                Assert.Same(policies, SecurityFactory.CreateAuthenticationManager(test.Item1, "Tests").Authenticate(policies, null, ref message));
+                Assert.Equal(name, ((IPrincipal)message.Properties["Principal"]).Identity.Name);
             }
         }
 

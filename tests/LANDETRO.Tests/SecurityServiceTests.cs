@@ -52,6 +52,8 @@ namespace LANDETRO.Tests
             Thread.CurrentPrincipal = principal;
             Assert.True(Validate(name, Password));
             Assert.False(Validate(name, "wrong"));
+            using (WCFClient<ISecurity> client = new WCFClient<ISecurity>(AuthenticationType.User))
+                Assert.Equal("Bad user name and/or password", Assert.Throws<FaultException<LANDETRODirectoryException>>(() => client.Client.Authenticate(name, "wrong")).Message);
 
             new LANDETRO.Common.Utilities.ADHelper(TestDirectory.LdapRoot).AddMemberToGroup(TestDirectory.AdminsPath, "CN=" + name + ",CN=LANDETROUsers," + TestDirectory.BaseDN);
             Assert.True(SignIn(name, Password).IsInRole("LANDETROAdministrator"));
@@ -95,6 +97,21 @@ namespace LANDETRO.Tests
             typeof(GFIDSIdentity).GetField("createdDate", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(principal.Identity, DateTime.Now.AddMinutes(-31));
             Thread.CurrentPrincipal = principal;
             Assert.Equal(LANDETRODirectoryError.DSIdentityExpired, Refusal(() => Validate(name, Password)));
+        }
+
+        [Fact]
+        public void IdentityHeadersAreReadInTheFirstPlaceToo()
+        {
+            string name = TestDirectory.AddUser(Password);
+            foreach (MessageHeader header in new[] { MessageHeader.CreateHeader("FormsIdentity", "http://www.landetro.com", new GFIDSIdentity(name, Password)),
+                                                     MessageHeader.CreateHeader("WindowsIdentity", "http://www.landetro.com", name) })
+            {
+                Message message = Message.CreateMessage(MessageVersion.Soap11, (string)null);
+                message.Headers.Add(header);
+                Assert.Equal(0, message.Headers.FindHeader(header.Name, header.Namespace));
+                service.Manager.Authenticate(null, null, ref message);
+                Assert.Equal(name, ((System.Security.Principal.IPrincipal)message.Properties["Principal"]).Identity.Name);
+            }
         }
 
         [Fact]

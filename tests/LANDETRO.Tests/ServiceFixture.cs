@@ -24,6 +24,11 @@ namespace LANDETRO.Tests
 
         public string AppFolder { get; private set; }
 
+        /// <summary>
+        /// An authentication manager of the services, made from this process's settings as theirs are.
+        /// </summary>
+        public LANDETRO.Directory.Security.LANDETROAuthenticationManager Manager { get; private set; }
+
         public ServiceFixture()
         {
             TestDirectory.Use();
@@ -43,6 +48,7 @@ namespace LANDETRO.Tests
                 security.Client.ValidateCredentials("nobody", "none");
             using (WCFClient<IManagement> management = new WCFClient<IManagement>(AuthenticationType.Windows))
                 management.Client.GetAllGroups(string.Empty);
+            Manager = new LANDETRO.Directory.Security.LANDETROAuthenticationManager("Tests");
         }
 
         /// <summary>

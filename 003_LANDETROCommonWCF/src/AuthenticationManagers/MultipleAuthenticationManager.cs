@@ -45,7 +45,7 @@ namespace LANDETRO.Common.WCF.AuthenticationManagers
         public override ReadOnlyCollection<IAuthorizationPolicy> Authenticate(ReadOnlyCollection<IAuthorizationPolicy> authPolicy, Uri listenUri, ref System.ServiceModel.Channels.Message message)
         {
             int idx = message.Headers.FindHeader("AuthMethod", "http://www.vendor.example");
-            if (idx > 0) //MultipleHeader detected
+            if (idx >= 0) //MultipleHeader detected
             {
                 int method = message.Headers.GetHeader<int>(idx);
                 AuthenticationMethod mth = (AuthenticationMethod)method;
