@@ -207,7 +207,7 @@ namespace LANDETRO.Directory.UI.Gateway
                 {
                     cookieData = uname;
                 }
-                authCookie = FormsAuthentication.GetAuthCookie(FormsAuthentication.FormsCookieName + "_LANDETRODirectory", false);
+                authCookie = FormsAuthentication.GetAuthCookie(uname, false);
 
                 authCookie.Name = FormsAuthentication.FormsCookieName + "_LANDETRODirectory";
                 oldTicket = FormsAuthentication.Decrypt(authCookie.Value);

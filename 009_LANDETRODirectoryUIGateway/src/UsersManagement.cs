@@ -144,9 +144,10 @@ namespace LANDETRO.Directory.UI.Gateway
         public LANDETRO.Directory.UI.Models.User GetUser(string userGuid)
         {
             Data.User o = Management.Singleton.GetUser(userGuid);
-            // This bypasses the list filter, so a non-admin can still fetch any single user by
-            // guid.
-            return Convert(o);
+            // The list filter applies, so a non-admin gets only their own account and null for
+            // any other.
+            LANDETRO.Directory.UI.Models.User[] u = Convert(new List<Data.User> { o });
+            return u == null ? null : u[0];
         }
 
 

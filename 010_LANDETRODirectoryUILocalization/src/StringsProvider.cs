@@ -37,7 +37,9 @@ namespace LANDETRO.Directory.UI.Localization
 				// dynamically.
 				try
 				{
-					m_assembly = Assembly.LoadWithPartialName (strAssemblyPath);
+					// A missing assembly gives null rather than an exception, and takes the same
+					// fallback.
+					m_assembly = Assembly.LoadWithPartialName (strAssemblyPath) ?? Assembly.GetCallingAssembly ();
 				}
 				catch (Exception e)
 				{
@@ -162,9 +164,8 @@ namespace LANDETRO.Directory.UI.Localization
 					if (value != null)
 					{
 						string key = dictEntry.Key as string;
-						// Keys and values go out unquoted and unescaped, so each value is written
-						// exactly as stored in the resource file.
-						sbOutput.Append(String.Format("\t{0}: {1}", key, value));
+						// Each value goes out as a quoted, escaped JavaScript string.
+						sbOutput.Append(String.Format("\t{0}: {1}", key, System.Web.HttpUtility.JavaScriptStringEncode(value, true)));
 						sbOutput.Append(",\r\n");
 					}
 				}

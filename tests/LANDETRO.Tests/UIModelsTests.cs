@@ -29,7 +29,7 @@ namespace LANDETRO.Tests
 
             string script = provider.GetJavascriptItems();
             Assert.StartsWith("var test = {", script);
-            Assert.Contains("\tUsersIndex_Btn_AddUsr: Add user", script);
+            Assert.Contains("\tUsersIndex_Btn_AddUsr: \"Add user\"", script);
             Assert.EndsWith("\r\n};\r\n", script);
         }
 

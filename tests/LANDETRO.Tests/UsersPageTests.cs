@@ -42,8 +42,13 @@ namespace LANDETRO.Tests
             Assert.Contains(AllUsers(), u => u.Username == user);
             Assert.Contains(AllUsers(), u => u.Username == admin);
 
+            string adminGuid = AllUsers().Single(u => u.Username == admin).ObjectGuid;
+            string userGuid = AllUsers().Single(u => u.Username == user).ObjectGuid;
+
             page.SignIn(user);
             Assert.Equal(new[] { user }, AllUsers().Select(u => u.Username));
+            Assert.Equal(user, new LANDETRO.Directory.UI.Gateway.UsersManagement().GetUser(userGuid).Username);
+            Assert.Null(new LANDETRO.Directory.UI.Gateway.UsersManagement().GetUser(adminGuid));
         }
 
         [Fact]
@@ -97,6 +102,8 @@ namespace LANDETRO.Tests
                 LANDETRO.Directory.UI.Gateway.AuthenticationSecurity.AuthenticateUser(user, "wrong", false);
             System.Threading.Thread.CurrentPrincipal = admin;
             Assert.True(AllUsers().Single(u => u.ObjectGuid == guid).IsLocked);
+            Assert.Equal("Failed: XSS action registered", Data(page.Controller<UsersController>(antiForgery: false).UnlockUser(guid)));
+            Assert.True(AllUsers().Single(u => u.ObjectGuid == guid).IsLocked);
             Assert.Equal("OK", Data(page.Controller<UsersController>().UnlockUser(guid)));
             Assert.False(AllUsers().Single(u => u.ObjectGuid == guid).IsLocked);
         }
@@ -111,6 +118,7 @@ namespace LANDETRO.Tests
 
             string user = TestDirectory.AddUser(Password);
             string userGuid = AllUsers().Single(u => u.Username == user).ObjectGuid;
+            Assert.Equal("Failed: XSS action registered", Data(page.Controller<UsersController>(antiForgery: false).DeleteUser(userGuid)));
             Assert.Equal("OK", Data(page.Controller<UsersController>().DeleteUser(userGuid)));
             Assert.DoesNotContain(AllUsers(), u => u.ObjectGuid == userGuid);
         }
@@ -134,6 +142,7 @@ namespace LANDETRO.Tests
 
             Assert.Equal("The file is not a CSV file.", page.Controller<UsersController>().ImportUsers(File("users.txt", csv)));
             Assert.Equal("The file does not have the expected columns.", page.Controller<UsersController>().ImportUsers(File("users.csv", header + "a,b,c\n")));
+            Assert.Equal("Failed: XSS action registered", page.Controller<UsersController>(antiForgery: false).ImportUsers(File("users.csv", csv)));
         }
     }
 }

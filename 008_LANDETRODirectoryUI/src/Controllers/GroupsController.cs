@@ -183,6 +183,8 @@ namespace LANDETRO.Directory.UI.Controllers
                             break;
                         }
                     }
+                    if (groups[groupCount].ObjectGuid == groupGuid)
+                        groups[groupCount].AssociatedToGroup = true;
                 }
 
 

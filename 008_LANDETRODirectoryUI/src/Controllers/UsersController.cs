@@ -344,6 +344,17 @@ namespace LANDETRO.Directory.UI.Controllers
         {
             try
             {
+                HttpCookie cookie;
+                try
+                {
+                    cookie = Request.Cookies[AntiForgeryConfig.CookieName];
+                    AntiForgery.Validate(cookie.Value, Request.Headers["__RequestVerificationToken"] ?? Request.Form["__RequestVerificationToken"]);
+                }
+                catch (Exception)
+                {
+                    return "Failed: XSS action registered";
+                }
+
                 StringsProvider provider = new StringsProvider();
                 provider.BeginInit();
                 
@@ -608,6 +619,17 @@ namespace LANDETRO.Directory.UI.Controllers
         {
             try
             {
+                HttpCookie cookie;
+                try
+                {
+                    cookie = Request.Cookies[AntiForgeryConfig.CookieName];
+                    AntiForgery.Validate(cookie.Value, Request.Headers["__RequestVerificationToken"]);
+                }
+                catch (Exception)
+                {
+                    return Json("Failed: XSS action registered");
+                }
+
                 Group[] groups = GrpMgmt.GetAllGroupsForUser(guid);
                 for (int i = 0; i < groups.Length; i++)
                 {
@@ -636,6 +658,17 @@ namespace LANDETRO.Directory.UI.Controllers
         {
             try
             {
+                HttpCookie cookie;
+                try
+                {
+                    cookie = Request.Cookies[AntiForgeryConfig.CookieName];
+                    AntiForgery.Validate(cookie.Value, Request.Headers["__RequestVerificationToken"]);
+                }
+                catch (Exception)
+                {
+                    return Json("Failed: XSS action registered");
+                }
+
                 LogInfo(string.Format("Unlocking user[{0}]", guid));
                 UsrMgmt.UnlockAccount(guid);
                 return Json("OK");

@@ -582,9 +582,7 @@ namespace LANDETRO.Directory.UI.Gateway.Communication
             }
             catch (Exception exp)
             {
-                // The log tag passed here is ".ResetMyPassword()" and does not match this method's
-                // name, so searches of the log need to use that tag.
-                SingletonManagement.LogError(exp, Instance + ".ResetMyPassword()");
+                SingletonManagement.LogError(exp, Instance + ".ResetPassword()");
                 throw;
             }
         }
