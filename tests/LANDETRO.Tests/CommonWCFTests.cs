@@ -92,14 +92,14 @@ namespace LANDETRO.Tests
         {
             string name = DirectoryUser();
             var policies = new ReadOnlyCollection<IAuthorizationPolicy>(new IAuthorizationPolicy[0]);
-            foreach (var test in new[] { Tuple.Create(1, MessageHeader.CreateHeader("FormsIdentity", "http://www.vendor.example", new FormsIdentity(name, Password))),
-                                         Tuple.Create(2, MessageHeader.CreateHeader("WindowsIdentity", "http://www.vendor.example", name)),
-                                         Tuple.Create(3, MessageHeader.CreateHeader("AuthMethod", "http://www.vendor.example", 1)) })
+            MessageHeader forms = MessageHeader.CreateHeader("FormsIdentity", "http://www.vendor.example", new FormsIdentity(name, Password));
+            foreach (var test in new[] { Tuple.Create(1, new[] { forms }),
+                                         Tuple.Create(2, new[] { MessageHeader.CreateHeader("WindowsIdentity", "http://www.vendor.example", name) }),
+                                         Tuple.Create(3, new[] { MessageHeader.CreateHeader("AuthMethod", "http://www.vendor.example", 1), forms }) })
             {
                 Message message = Message.CreateMessage(MessageVersion.Soap11, (string)null);
-                message.Headers.Add(test.Item2);
-                if (test.Item1 == 3)
-                    message.Headers.Add(MessageHeader.CreateHeader("FormsIdentity", "http://www.vendor.example", new FormsIdentity(name, Password)));
+                foreach (MessageHeader header in test.Item2)
+                    message.Headers.Add(header);
                 Assert.Same(policies, SecurityFactory.CreateAuthenticationManager(test.Item1, "Tests").Authenticate(policies, null, ref message));
                 Assert.Equal(name, ((IPrincipal)message.Properties["Principal"]).Identity.Name);
             }
