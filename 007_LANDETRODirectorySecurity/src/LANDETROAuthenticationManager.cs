@@ -6,7 +6,8 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Security.Principal;
 using LANDETRO.Directory.Data;
-using System; using System.Collections.Generic; using System.Text;
+using System;
+using System.Text;
 using System.Diagnostics;
 using System.DirectoryServices;
 using LANDETRO.Directory.Base;
@@ -44,9 +45,9 @@ namespace LANDETRO.Directory.Security
                     try
                     {
                         WindowsIdentity wIdent = new WindowsIdentity(string.Format("{0}@{1}", splitUser[1], splitUser[0]));
-                        WindowsPrincipal wPricipal = new WindowsPrincipal(wIdent);
+                        WindowsPrincipal wPrincipal = new WindowsPrincipal(wIdent);
 
-                        if (wPricipal.IsInRole(WindowsBuiltInRole.Administrator))
+                        if (wPrincipal.IsInRole(WindowsBuiltInRole.Administrator))
                         {
                             Debug("Authenticate: User found in built in roles Administrator");
                             message.Properties["Principal"] = AdminPrincipal;
@@ -116,7 +117,7 @@ namespace LANDETRO.Directory.Security
                         catch (FaultException<LANDETRODirectoryException> ex)
                         {
                             Debug("Warning: Authenticate: Authentication failed with [{0}]....checking if operation is forecly allowed", ex.ToString());
-                            cPrincipal = IsOperationForcelyAllowed(message.Headers.Action, credentials, ex);
+                            cPrincipal = IsOperationForciblyAllowed(message.Headers.Action, credentials, ex);
                         }
                     }
                     message.Properties["Principal"] = cPrincipal;
@@ -156,7 +157,7 @@ namespace LANDETRO.Directory.Security
             return cPrincipal;
         }
 
-        private GFIDSPrincipal IsOperationForcelyAllowed(string actionHeader, GFIDSIdentity credentials, FaultException<LANDETRODirectoryException> ex)
+        private GFIDSPrincipal IsOperationForciblyAllowed(string actionHeader, GFIDSIdentity credentials, FaultException<LANDETRODirectoryException> ex)
         {
             GFIDSPrincipal cPrincipal = null;
             //Get action string to check
