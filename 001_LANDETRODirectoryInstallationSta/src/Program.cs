@@ -253,44 +253,44 @@ namespace LANDETRO.Directory.Installation.Starter
 						}
 					}
 
-					bool valid = false;
+					bool in_use = false;
 					if (default_directory_port == StartingPortNo)
 					{
-						for (int i = StartingPortNo; i <= 65535; i++)
+						for (int i = StartingPortNo; i <= IPEndPoint.MaxPort; i++)
 						{
-							valid = false;
+							in_use = false;
 							foreach (IPEndPoint endPoint in ipEndPoints)
 							{
 								if (endPoint.Port == i)
 								{
-									valid = true;
+									in_use = true;
 									break;
 								}
 							}
-							if (!valid)
+							if (!in_use)
 							{
 								default_directory_port = i;
 								break;
 							}
 						}
 					}
-					valid = false;
+					in_use = false;
 					if (default_ldaps_port == StartingPortNo)
 					{
-						for (int i = StartingPortNo; i <= 65535; i++)
+						for (int i = StartingPortNo; i <= IPEndPoint.MaxPort; i++)
 						{
-							valid = false;
+							in_use = false;
 							if (i != default_directory_port)
 							{
 								foreach (IPEndPoint endPoint in ipEndPoints)
 								{
 									if (endPoint.Port == i)
 									{
-										valid = true;
+										in_use = true;
 										break;
 									}
 								}
-								if (!valid)
+								if (!in_use)
 								{
 									default_ldaps_port = i;
 									break;
@@ -387,7 +387,7 @@ namespace LANDETRO.Directory.Installation.Starter
 		{
 			int starter = 61000;
 			int common_wcf_bin_port = -1;
-			bool valid;
+			bool in_use;
 
 			// get a list of all network connections
 			var ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
@@ -396,18 +396,18 @@ namespace LANDETRO.Directory.Installation.Starter
 			ipEndPoints.AddRange(ipGlobalProperties.GetActiveTcpListeners());
 			ipEndPoints.AddRange(ipGlobalProperties.GetActiveUdpListeners());
 
-			for (int i = starter; i <= 65535; i++)
+			for (int i = starter; i <= IPEndPoint.MaxPort; i++)
 			{
-				valid = false;
+				in_use = false;
 				foreach (var endPoint in ipEndPoints)
 				{
 					if (endPoint.Port == i)
 					{
-						valid = true;
+						in_use = true;
 						break;
 					}
 				}
-				if (!valid)
+				if (!in_use)
 				{
 					common_wcf_bin_port = i;
 					break;

@@ -25,7 +25,7 @@ namespace LANDETRO.Common.WCF
             {
                 if (identity == null || identity.Error == null)
                 {
-                    var expired = identity != null && ((ExpirableIdentity)identity).IsExpired;
+                    var expired = identity != null && identity.IsExpired;
                     throw new FaultException<LANDETROCommonWCFException>(new LANDETROCommonWCFException(expired ? ErrorType.IdentityExpired : ErrorType.Unknown), expired ? ErrorType.IdentityExpired.ToString() : "Unhandled exception");
                 }
                 throw new FaultException<LANDETROCommonWCFException>(new LANDETROCommonWCFException(ParseEnumValue(identity.Error.FailureReason)), identity.Error.FailureReason);

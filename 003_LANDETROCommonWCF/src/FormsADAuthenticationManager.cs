@@ -24,30 +24,30 @@ namespace LANDETRO.Common.WCF
             var idx = message.Headers.FindHeader("FormsIdentity", "http://www.vendor.example");
             if (idx >= 0)
             {
-                var fPrincipal = message.Headers.GetHeader<LANDETRO.Common.WCF.Base.FormsIdentity>(idx);
-                Logger.Info("Use Forms Authentication: {0}", Category, fPrincipal.Name);
+                var formsIdentity = message.Headers.GetHeader<LANDETRO.Common.WCF.Base.FormsIdentity>(idx);
+                Logger.Info("Use Forms Authentication: {0}", Category, formsIdentity.Name);
                 try
                 {
-                    if (!fPrincipal.IsAuthenticated && ((ExpirableIdentity)fPrincipal).IsExpired)
+                    if (!formsIdentity.IsAuthenticated && formsIdentity.IsExpired)
                     {
-                        message.Properties["Principal"] = new LANDETROPrincipal((IIdentity)fPrincipal);
+                        message.Properties["Principal"] = new LANDETROPrincipal(formsIdentity);
                     }
                     else
                     {
-                        //The authentication is done here and the complete object : landeTroIdentity which contains the account name and password is the
+                        //The authentication is done here and the complete object : landetroIdentity which contains the account name and password is the
                         //one that is stored in the context.
                         //We could simply store the identity with an additional property that says it is authenticated and do this check to make sure
                         //we dont authenticate everytime but then we are storing a password object in the context for every authenticated request
-                        BaseIdentity landeTroIdentity;
+                        BaseIdentity landetroIdentity;
                         try
                         {
-                            landeTroIdentity = new FormsIdentity(fPrincipal.Name, fPrincipal.Password, this.adAuthentication);
+                            landetroIdentity = new FormsIdentity(formsIdentity.Name, formsIdentity.Password, this.adAuthentication);
                         }
                         catch (Exception)
                         {
-                            landeTroIdentity = new FormsIdentity(fPrincipal.Name, fPrincipal.Password, new Error(ErrorType.AccountNameIncorrect));
+                            landetroIdentity = new FormsIdentity(formsIdentity.Name, formsIdentity.Password, new Error(ErrorType.AccountNameIncorrect));
                         }
-                        IPrincipal landetroPrincipal = new LANDETROPrincipal((IIdentity)landeTroIdentity);
+                        IPrincipal landetroPrincipal = new LANDETROPrincipal((IIdentity)landetroIdentity);
                         message.Properties["Principal"] = landetroPrincipal;
                     }
                 }

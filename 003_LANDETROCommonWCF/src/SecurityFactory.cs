@@ -19,13 +19,13 @@ namespace LANDETRO.Common.WCF
             {
                 switch (authMethod)
                 {
-                    case 1:
+                    case (int)Base.AuthenticationMethod.Forms:
                         authenticationManager = new FormsADAuthenticationManager(appName);
                         break;
-                    case 2:
+                    case (int)Base.AuthenticationMethod.LANDETROWindows:
                         authenticationManager = new WindowsAuthenticationManager(appName);
                         break;
-                    case 4: //OTP
+                    case (int)Base.AuthenticationMethod.OTP:
                         throw new NotSupportedException("OTP authentication is not supported");
                     default:
                         Base.AuthenticationDetails details;
@@ -56,13 +56,13 @@ namespace LANDETRO.Common.WCF
                 {
                     switch (method.Key)
                     {
-                        case 1:
-                        case 2:
+                        case (int)Base.AuthorizationMethod.Forms:
+                        case (int)Base.AuthorizationMethod.LANDETROWindows:
                             var policy = new AuthorizationPolicy();
                             if (!policies.Contains(policy))
                                 policies.Add(policy);
                             break;
-                        case 4: //OTP
+                        case (int)Base.AuthorizationMethod.OTP:
                             throw new NotSupportedException("OTP authorization is not supported");
                         default:
                             var assembly = System.Reflection.Assembly.LoadFrom(method.Value.AuthorizationAssemblyPath);

@@ -14,7 +14,7 @@ namespace LANDETRO.Common.WCF
     {
         private ADFormsAuthentication adAuthentication;
         public GenericPrincipal SystemPrincipal { get; set; }
-        private string Category = "FormsADAuthenticationManager";
+        private string Category = "WindowsAuthenticationManager";
 
         public WindowsAuthenticationManager(string appName)
         {
@@ -30,16 +30,16 @@ namespace LANDETRO.Common.WCF
             {
                 var wName = message.Headers.GetHeader<string>(idx);
                 Logger.Info("Use Windows Authentication: {0}", Category, wName);
-                BaseIdentity wPrincipal;
+                BaseIdentity wIdentity;
                 try
                 {
-                    wPrincipal = new LANDETROWindowsIdentity(wName, this.adAuthentication);
+                    wIdentity = new LANDETROWindowsIdentity(wName, this.adAuthentication);
                 }
                 catch (Exception)
                 {
-                    wPrincipal = new LANDETROWindowsIdentity(wName, new Error(ErrorType.Unknown));
+                    wIdentity = new LANDETROWindowsIdentity(wName, new Error(ErrorType.Unknown));
                 }
-                var landetroPrincipal = new LANDETROPrincipal((IIdentity)wPrincipal);
+                var landetroPrincipal = new LANDETROPrincipal((IIdentity)wIdentity);
                 message.Properties["Principal"] = landetroPrincipal;
             }
             else
@@ -47,17 +47,17 @@ namespace LANDETRO.Common.WCF
                 idx = message.Headers.FindHeader("LANDETROWindowsIdentity", "http://www.vendor.example");
                 if (idx >= 0)
                 {
-                    var wPrincipal = message.Headers.GetHeader<LANDETROWindowsIdentity>(idx);
+                    var wIdentity = message.Headers.GetHeader<LANDETROWindowsIdentity>(idx);
                     IPrincipal landetroPrincipal;
                     try
                     {
-                        if (!wPrincipal.IsAuthenticated && ((ExpirableIdentity)wPrincipal).IsExpired)
-                            landetroPrincipal = new LANDETROPrincipal((IIdentity)wPrincipal);
+                        if (!wIdentity.IsAuthenticated && wIdentity.IsExpired)
+                            landetroPrincipal = new LANDETROPrincipal(wIdentity);
                         else
                         {
                             Logger.Warn("Unauthenticated LANDETROWindowsIdentity found. Performing Windows Authentication", Category);
                             BaseIdentity landetroWinIdentity;
-                            landetroWinIdentity = new LANDETROWindowsIdentity(wPrincipal.Name, this.adAuthentication);
+                            landetroWinIdentity = new LANDETROWindowsIdentity(wIdentity.Name, this.adAuthentication);
                             landetroPrincipal = new LANDETROPrincipal((IIdentity)landetroWinIdentity);
                         }
                     }
@@ -65,7 +65,7 @@ namespace LANDETRO.Common.WCF
                     {
                         Logger.Warn("Unauthenticated LANDETROWindowsIdentity found. Performing Windows Authentication", Category);
                         BaseIdentity landetroWinIdentity;
-                        landetroWinIdentity = new LANDETROWindowsIdentity(wPrincipal.Name, new Error(ErrorType.Unknown));
+                        landetroWinIdentity = new LANDETROWindowsIdentity(wIdentity.Name, new Error(ErrorType.Unknown));
                         landetroPrincipal = new LANDETROPrincipal((IIdentity)landetroWinIdentity);
                     }
                     message.Properties["Principal"] = landetroPrincipal;

@@ -24,7 +24,7 @@ namespace LANDETRO.Directory.Security
 	[ServiceBehavior(
 		ConcurrencyMode = ConcurrencyMode.Multiple,
 		InstanceContextMode = InstanceContextMode.Single,
-		MaxItemsInObjectGraph = 2147483647
+		MaxItemsInObjectGraph = int.MaxValue
 	)]
 	public class Authentication : MarshalByRefObject, IServicePlugin, ISecurity
 	{

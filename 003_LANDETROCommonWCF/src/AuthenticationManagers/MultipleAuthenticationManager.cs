@@ -24,13 +24,13 @@ namespace LANDETRO.Common.WCF.AuthenticationManagers
                 {
                     switch (method.Key)
                     {
-                        case 1:
+                        case (int)AuthenticationMethod.Forms:
                             listOfManagers.Add(method.Key, new FormsADAuthenticationManager(appName));
                             break;
-                        case 2:
+                        case (int)AuthenticationMethod.LANDETROWindows:
                             listOfManagers.Add(method.Key, new WindowsAuthenticationManager(appName));
                             break;
-                        case 4: //OTP
+                        case (int)AuthenticationMethod.OTP:
                             throw new NotSupportedException("OTP authentication is not supported");
                         default:
                             var asm = System.Reflection.Assembly.LoadFrom(method.Value.AuthenticationAssemblyPath);
