@@ -6,11 +6,11 @@ namespace LANDETRO.Common.Utilities
 {
     public class CrossProcessLockFactory
     {
-        static int DefaultTimoutInMinutes = 2;
+        static int DefaultTimeoutInMinutes = 2;
 
         public static IDisposable CreateCrossProcessLock(string mutexName)
         {
-            return new ProcessLock(mutexName, TimeSpan.FromMinutes(DefaultTimoutInMinutes));
+            return new ProcessLock(mutexName, TimeSpan.FromMinutes(DefaultTimeoutInMinutes));
         }
 
         public static IDisposable CreateCrossProcessLock(TimeSpan timespan, string mutexName)

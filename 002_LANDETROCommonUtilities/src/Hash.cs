@@ -19,7 +19,7 @@ namespace LANDETRO.Common.Utilities
                 return ComputeHash(sha256, args);
         }
 
-        public static string ComputeSHA128(params string[] args)
+        public static string ComputeSHA1(params string[] args)
         {
             using (SHA1 sha1 = SHA1.Create())
                 return ComputeHash(sha1, args);

@@ -166,10 +166,9 @@ namespace LANDETRO.Common.DirectoryElements
                         }
                     }
                     const string propertyName = "msDS-User-Account-Control-Computed";
-                    var ldEntry = entry;
                     // This is a computed attribute that is not in the default property cache, so
                     // it has to be asked for by name before it can be read.
-                    ldEntry.RefreshCache(new string[] { "msDS-User-Account-Control-Computed" });
+                    entry.RefreshCache(new string[] { propertyName });
                     // A missing value converts to 0, leaving all three flags false.
                     var flag = entry.GetProperty<int>(propertyName);
                     if ((flag & UF_LOCKOUT) == UF_LOCKOUT) user.IsLocked = true;
@@ -222,14 +221,14 @@ namespace LANDETRO.Common.DirectoryElements
 
                         // pwdLastSet is a FILETIME count of 100 ns ticks since 1601 UTC;
                         // FromFileTime turns it into local time.
-                        long rawOakDate = 0;
+                        long rawFileTime = 0;
                         if (sr.Properties.Contains("pwdLastSet"))
                         {
-                            rawOakDate = (long)sr.Properties["pwdLastSet"][0];
+                            rawFileTime = (long)sr.Properties["pwdLastSet"][0];
                             // Zero is the value the directory uses for a password that must be
                             // changed at next logon, and it is left as MinValue.
-                            if (rawOakDate > 0)
-                                result = DateTime.FromFileTime(rawOakDate);
+                            if (rawFileTime > 0)
+                                result = DateTime.FromFileTime(rawFileTime);
                         }
 
                     }

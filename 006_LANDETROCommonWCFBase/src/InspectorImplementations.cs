@@ -36,7 +36,7 @@ namespace LANDETRO.Common.WCF.Base
         public override object BeforeSendRequest(ref System.ServiceModel.Channels.Message request, IClientChannel channel)
         {
             // Add the agreed upon header that identifies the authentication method.
-            request.Headers.Add(MessageHeader.CreateHeader("AuthMethod", "http://www.vendor.example", (int)GetAuthenticationMethod()));
+            request.Headers.Add(MessageHeader.CreateHeader("AuthMethod", "http://www.vendor.example", GetAuthenticationMethod()));
 
             if (AuthenticationMode == Authentication.SendUserIdentity)
             {
@@ -121,7 +121,7 @@ namespace LANDETRO.Common.WCF.Base
 
         public override object BeforeSendRequest(ref System.ServiceModel.Channels.Message request, IClientChannel channel)
         {
-            request.Headers.Add(MessageHeader.CreateHeader("AuthMethod", "http://www.vendor.example", (int)GetAuthenticationMethod()));
+            request.Headers.Add(MessageHeader.CreateHeader("AuthMethod", "http://www.vendor.example", GetAuthenticationMethod()));
 
             if (AuthenticationMode == Authentication.SendUserIdentity)
             {

@@ -78,12 +78,12 @@ namespace LANDETRO.Common.WCF.Base
         {
         }
 
-        public WCFService(string serviceLibrary, string serviceName, string contractLibarary, string contractName, string uri, Boolean idleTimeoutInfinite)
+        public WCFService(string serviceLibrary, string serviceName, string contractLibrary, string contractName, string uri, Boolean idleTimeoutInfinite)
         {
             Enabled = true;
             ServiceLibrary = serviceLibrary;
             ServiceName = serviceName;
-            ContractLibrary = contractLibarary;
+            ContractLibrary = contractLibrary;
             ContractName = contractName;
             URI = uri;
             IdleTimeoutInfinite = idleTimeoutInfinite;

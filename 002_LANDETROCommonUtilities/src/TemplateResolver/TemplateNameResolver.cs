@@ -10,11 +10,11 @@ namespace LANDETRO.Common.Utilities.TemplateResolver
 
         public static string ResolveTemplateName(string templateUrl, string productPath, string templateBaseUrl)
         {
-            string resolvedname = templateUrl.Substring(templateBaseUrl.Length).Trim(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); ;
+            string resolvedname = templateUrl.Substring(templateBaseUrl.Length).Trim(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             Logger.Info("Creating notification[{0}]...", LoggingCategory, resolvedname);
 
             string templateDir = Path.Combine(productPath, "Templates");
-            templateUrl = Path.Combine(templateDir, resolvedname); ;
+            templateUrl = Path.Combine(templateDir, resolvedname);
 
             if (Directory.Exists(templateUrl))
             {

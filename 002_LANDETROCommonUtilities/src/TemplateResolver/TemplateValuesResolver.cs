@@ -11,14 +11,14 @@ namespace LANDETRO.Common.Utilities.TemplateResolver
 {
 	public static class TemplateValuesResolver
 	{
-		public static void ResolveTemplateValues(StringBuilder source, Dictionary<string, string> paremeters)
+		public static void ResolveTemplateValues(StringBuilder source, Dictionary<string, string> parameters)
 		{
 			// Keys are uppercased with the invariant culture before matching, so placeholders in
 			// the template must be written in upper case; values are inserted as given. An empty
 			// builder is left untouched.
 			if (source.Length > 0)
 			{
-				foreach (KeyValuePair<string, string> keyValuePair in paremeters)
+				foreach (KeyValuePair<string, string> keyValuePair in parameters)
 				{
 					source.Replace(keyValuePair.Key.ToUpper(CultureInfo.InvariantCulture), keyValuePair.Value);
 				}

@@ -34,17 +34,17 @@ namespace LANDETRO.Common.Utilities.Cryptography.RC4
 
                     //Convert the key to ascii
                     // Keep our encryption key as an internal attribute for easy access through the class.
-                    Encoding aus = Encoding.ASCII;
-                    Encoding us = Encoding.Unicode;
+                    Encoding ascii = Encoding.ASCII;
+                    Encoding unicodeEncoding = Encoding.Unicode;
                     byte[] unicode = Encoding.Unicode.GetBytes(m_sEncryptionKey);
-                    byte[] ansi = Encoding.Convert(us, aus, unicode);
-                    char[] ansiChars = new char[aus.GetCharCount(ansi, 0, ansi.Length)];
-                    aus.GetChars(ansi, 0, ansi.Length, ansiChars, 0);
+                    byte[] ansi = Encoding.Convert(unicodeEncoding, ascii, unicode);
+                    char[] ansiChars = new char[ascii.GetCharCount(ansi, 0, ansi.Length)];
+                    ascii.GetChars(ansi, 0, ansi.Length, ansiChars, 0);
                     m_sEncryptionKeyAscii = new string(ansiChars);
 
                     // Turn the variable into a 256 byte array.
 
-                    long m_nEncryptionKeyLen = m_sEncryptionKey.Length;
+                    long keyLength = m_sEncryptionKey.Length;
 
                     for (long i = 0; i < m_nBoxLen; i++)
                     {
@@ -53,10 +53,10 @@ namespace LANDETRO.Common.Utilities.Cryptography.RC4
 
                     for (long i = 0; i < m_nBoxLen; i++)
                     {
-                        k = ((k + m_nBox[i] + ansiChars[i % m_nEncryptionKeyLen]) % m_nBoxLen);
-                        byte m_nTemp = m_nBox[i];
+                        k = ((k + m_nBox[i] + ansiChars[i % keyLength]) % m_nBoxLen);
+                        byte temp = m_nBox[i];
                         m_nBox[i] = m_nBox[k];
-                        m_nBox[k] = m_nTemp;
+                        m_nBox[k] = temp;
                     }
                 }
             }
@@ -111,27 +111,27 @@ namespace LANDETRO.Common.Utilities.Cryptography.RC4
                 long j = 0;
 
                 byte[] output = new byte[input.Length];
-                byte[] m_Buffer = new byte[m_nBoxLen];
+                byte[] buffer = new byte[m_nBoxLen];
 
-                m_nBox.CopyTo(m_Buffer, 0);
+                m_nBox.CopyTo(buffer, 0);
 
                 // Our encryption loop.
                 for (long x = 0; x < input.Length; x++)
                 {
 
                     i = (i + 1) % m_nBoxLen;
-                    j = (j + m_Buffer[i]) % m_nBoxLen;
+                    j = (j + buffer[i]) % m_nBoxLen;
 
-                    byte k = m_Buffer[i];
-                    m_Buffer[i] = m_Buffer[j];
-                    m_Buffer[j] = k;
+                    byte k = buffer[i];
+                    buffer[i] = buffer[j];
+                    buffer[j] = k;
 
                     // Perform the encryption.
-                    byte m_nInputVal = input[x];
-                    byte m_nKeyVal = m_Buffer[(m_Buffer[i] + m_Buffer[j]) % m_nBoxLen];
+                    byte inputValue = input[x];
+                    byte keyValue = buffer[(buffer[i] + buffer[j]) % m_nBoxLen];
 
                     // Store the output.
-                    output[x] = ((byte)(m_nInputVal ^ m_nKeyVal));
+                    output[x] = ((byte)(inputValue ^ keyValue));
 
                 } // End of encryption loop.
 
