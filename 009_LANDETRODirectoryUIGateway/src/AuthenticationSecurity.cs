@@ -328,7 +328,7 @@ namespace LANDETRO.Directory.UI.Gateway
                     }
                 }
 
-                Thread.CurrentPrincipal = (GFIDSPrincipal) gfidsPrincipal;
+                Thread.CurrentPrincipal = gfidsPrincipal;
                 return true;
             }
             catch ( Exception ex )
@@ -414,10 +414,10 @@ namespace LANDETRO.Directory.UI.Gateway
         public static bool IsUserAdmin
         {
             get {
-                GFIDSPrincipal identity = Thread.CurrentPrincipal as GFIDSPrincipal;
-                if ( identity != null )
+                GFIDSPrincipal principal = Thread.CurrentPrincipal as GFIDSPrincipal;
+                if ( principal != null )
                 {
-                    return identity.IsInRole("LANDETROAdministrator") || identity.IsInRole("LocalAdmin");
+                    return principal.IsInRole("LANDETROAdministrator") || principal.IsInRole("LocalAdmin");
                 }
                 // User is not logged in
                 return false;

@@ -85,7 +85,7 @@ namespace LANDETRO.Directory.UI.Gateway
             {
                 throw new Exception("Display name cannot be left empty");
             }
-            string s = Management.Singleton.AddGroup(Convert(group));
+            string newGroupGuid = Management.Singleton.AddGroup(Convert(group));
 
 
             // The group already exists at this point; a failure while attaching it to parents is
@@ -100,7 +100,7 @@ namespace LANDETRO.Directory.UI.Gateway
                         {
                             // Here the new group is the item and each entry is the parent it
                             // joins.
-                            Management.Singleton.AddItemToGroup(s, groupGuidsToAttach[i]);
+                            Management.Singleton.AddItemToGroup(newGroupGuid, groupGuidsToAttach[i]);
                         }
                     }
                 }
@@ -111,7 +111,7 @@ namespace LANDETRO.Directory.UI.Gateway
                 
             }
 
-            return s;
+            return newGroupGuid;
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace LANDETRO.Directory.UI.Gateway
             return Convert(o);
         }
 
-        public LANDETRO.Directory.UI.Models.Group GuidOfAdminGroup()
+        public LANDETRO.Directory.UI.Models.Group GetAdminGroup()
         {
             // The admin group is found by display name alone; First throws if no group has that
             // name, and a group with a null display name throws before the match is reached.
@@ -178,7 +178,7 @@ namespace LANDETRO.Directory.UI.Gateway
         {
             // Each delete fetches every group once to find the admin guid; the comparison is
             // ordinal and case sensitive.
-            if (!groupGuid.Equals(GuidOfAdminGroup().ObjectGuid))
+            if (!groupGuid.Equals(GetAdminGroup().ObjectGuid))
             {
                 Management.Singleton.DeleteGroup(groupGuid);
             }
@@ -203,10 +203,9 @@ namespace LANDETRO.Directory.UI.Gateway
         {
             // Only User entries are counted, so nested groups inside the admin group do not count
             // as admins.
-            string adminGrpGuid = GuidOfAdminGroup().ObjectGuid;
+            string adminGrpGuid = GetAdminGroup().ObjectGuid;
             List<LANDETROEntry> entries = Management.Singleton.GetAllItemsInGroup(adminGrpGuid);
             List<LANDETROEntry> users = entries
-                .Select(n => n)
                 .Where(n => n is LANDETRO.Directory.Data.User)
                 .ToList();
 

@@ -41,7 +41,7 @@ namespace LANDETRO.Directory.Utilities
         /// True when the input ends in an even run of the given chars. For example, "a""" trims to
         /// "a", a run of 2, so it is even and the last quote is an escaped one, not a closer.
         /// </summary>
-        private bool EndsWithEvenReoccuranceOf(string input, params char[] repetition)
+        private bool EndsWithEvenRecurrenceOf(string input, params char[] repetition)
         {
             var newString = input.TrimEnd(repetition);
             return newString.Length != input.Length && (newString.Length - input.Length) % 2 == 0;
@@ -75,7 +75,7 @@ namespace LANDETRO.Directory.Utilities
                         quotedString.AppendFormat("{0}{1}", multilines ? Environment.NewLine : Delimiter.ToString(), nextLine[i]);
                         // Only an odd run of trailing quotes closes the field. An even run is
                         // escaped quotes that belong to the text.
-                        if (!EndsWithEvenReoccuranceOf(nextLine[i].TrimEnd(), '"') && nextLine[i].TrimEnd().EndsWith(Quote))
+                        if (!EndsWithEvenRecurrenceOf(nextLine[i].TrimEnd(), '"') && nextLine[i].TrimEnd().EndsWith(Quote))
                         {
                             // Drops the outer quotes and turns doubled quotes into single ones.
                             parsedLine.Add(quotedString.ToString().Substring(1, quotedString.Length - 2).Replace(QuotedQuote, Quote));
@@ -89,7 +89,7 @@ namespace LANDETRO.Directory.Utilities
                         {
                             // The length check makes a lone quote open a field rather than count
                             // as an empty quoted one.
-                            if (nextLine[i].Length > 1 && nextLine[i].TrimEnd().EndsWith(Quote) && !EndsWithEvenReoccuranceOf(nextLine[i].Substring(1), '"'))
+                            if (nextLine[i].Length > 1 && nextLine[i].TrimEnd().EndsWith(Quote) && !EndsWithEvenRecurrenceOf(nextLine[i].Substring(1), '"'))
                             {
                                 parsedLine.Add((nextLine[i]).Substring(1, nextLine[i].Length - 2).Replace(QuotedQuote, Quote));
 

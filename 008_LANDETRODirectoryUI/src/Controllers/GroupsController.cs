@@ -241,7 +241,7 @@ namespace LANDETRO.Directory.UI.Controllers
                     // This list starts with every existing group and grows with each group
                     // imported. A later row can therefore name, as a member, a group created by an
                     // earlier row in the same file.
-                    List<Group> localGroupsExceptions = GrpMgmt.GetAllGroups().ToList();
+                    List<Group> knownGroups = GrpMgmt.GetAllGroups().ToList();
                     String groupMembersToAdd = "";
                     String proxies = "";
                     List<String> problems = new List<string>();
@@ -303,11 +303,11 @@ namespace LANDETRO.Directory.UI.Controllers
                                             // are dropped without a problem entry.
                                             for (int subCount = 0; subCount < groupNames.Length; subCount++)
                                             {
-                                                for (int checkCount = 0; checkCount < localGroupsExceptions.Count; checkCount++)
+                                                for (int checkCount = 0; checkCount < knownGroups.Count; checkCount++)
                                                 {
-                                                    if (localGroupsExceptions[checkCount].DisplayName.Trim().Equals(groupNames[subCount].Trim(), StringComparison.InvariantCultureIgnoreCase))
+                                                    if (knownGroups[checkCount].DisplayName.Trim().Equals(groupNames[subCount].Trim(), StringComparison.InvariantCultureIgnoreCase))
                                                     {
-                                                        groupsToAdd.Add(localGroupsExceptions[checkCount].ObjectGuid);
+                                                        groupsToAdd.Add(knownGroups[checkCount].ObjectGuid);
                                                         break;
                                                     }
                                                 }
@@ -395,14 +395,14 @@ namespace LANDETRO.Directory.UI.Controllers
                                             // The new group is added to the lookup list so that
                                             // later rows can resolve its display name to this
                                             // guid.
-                                            localGroupsExceptions.Add(tmpGroup);
+                                            knownGroups.Add(tmpGroup);
                                         }
                                         else
                                         {
                                             // The group is added to the lookup list even when no
                                             // guid came back, so that later name matches still
                                             // find it.
-                                            localGroupsExceptions.Add(tmpGroup);
+                                            knownGroups.Add(tmpGroup);
                                         }
                                     }
                                     catch (Gateway.Communication.SecurityException ex)
@@ -666,7 +666,7 @@ namespace LANDETRO.Directory.UI.Controllers
                 }
                 catch (Exception ex)
                 {
-                    this.LogError("DeleteGroup()", "XSS cookie not matched", ex);
+                    this.LogError("RemoveMemberFromGroup()", "XSS cookie not matched", ex);
                     return Json("FAILED: XSS action registered");
                 }
 

@@ -199,14 +199,14 @@ namespace LANDETRO.Directory.UI.Controllers
             try
             {
                 User[] users = UsrMgmt.GetAllUsers();
-                LANDETROEntry[] users2 = UsrMgmt.GetAllItemsInGroup(groupGuid);
+                LANDETROEntry[] groupMembers = UsrMgmt.GetAllItemsInGroup(groupGuid);
                 for (int i = 0; i < users.Length; i++)
                 {
-                    for (int j = 0; j < users2.Length; j++)
+                    for (int j = 0; j < groupMembers.Length; j++)
                     {
-                        if (users2[j].EntryType == LANDETROEntryType.User)
+                        if (groupMembers[j].EntryType == LANDETROEntryType.User)
                         {
-                            if (users[i].ObjectGuid == users2[j].ObjectGuid)
+                            if (users[i].ObjectGuid == groupMembers[j].ObjectGuid)
                             {
                                 users[i].AssociatedToGroup = true;
                                 break;

@@ -28,7 +28,7 @@ namespace LANDETRO.Directory.UI.Gateway.Communication
 
     public struct SingletonManagement
     {
-        public const int SingletonCaheLifetimeMins = 2;
+        public const int SingletonCacheLifetimeMins = 2;
 
         private const string DiagnosticsCategory = "RemoteCommunication";
 

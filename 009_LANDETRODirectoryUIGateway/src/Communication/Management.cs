@@ -620,7 +620,7 @@ namespace LANDETRO.Directory.UI.Gateway.Communication
                 throw new SecurityException() { ErrorType = SecurityErrorType.FailedToResetPassword };
 
             //Check if we are having password history conflict
-            if (fex.Detail.Message.Equals(LANDETRODirectoryError.UserPassworedHistoryConflict.ToString()))
+            if (fex.Detail.Message.Equals(LANDETRODirectoryError.UserPasswordHistoryConflict.ToString()))
                 throw new SecurityException() { ErrorType = SecurityErrorType.PasswordHistConflict };
             
             //Check if password does not meet complexity requirements

@@ -108,8 +108,7 @@ namespace LANDETRO.Directory.UI.Gateway.Communication
                 using (RemoteInfo remote = new RemoteInfo(RemoteObj + ".ValidateCredentials()"))
                 using (WCFClient<API.ISecurity> wcfClient = new WCFClient<API.ISecurity>(AuthenticationType.User))
                 {
-                    bool iReturn = wcfClient.Client.ValidateCredentials(username, password);
-                    return iReturn;
+                    return wcfClient.Client.ValidateCredentials(username, password);
                 }
             }
             catch (Exception exp)

@@ -18,7 +18,7 @@ namespace LANDETRO.Directory.Data
         UserAccountNotActivated,
         UserAccountLocked,
         FailedToResetPassword,
-        UserPassworedHistoryConflict,
+        UserPasswordHistoryConflict,
         UserPasswordTooRecent,
         ObjectAlreadyExists,
         AccessDenied
