@@ -15,7 +15,7 @@ fi
 
 dotnet build LANDETRO.Directory.slnx -nologo -v quiet
 # The web application's folder takes its place in the installation layout beside the service.
-ln -sfn ../008_LANDETRODirectoryUI install/UI
+ln -sfn ../LANDETRO.Directory.UI install/UI
 
 [ "${1:-}" = "--no-test" ] && exit 0
 
